@@ -161,6 +161,18 @@ namespace SolbeTec.Plugins.DialogEditor
         }
     }
 
+    /// <summary>
+    /// Edits one entry of a GridLayout list in GridLayout's text form: a number with "px", "%" or
+    /// "*", or "auto".
+    /// </summary>
+    class GridLayoutInputGadget : StyleAlignmentInputGadget
+    {
+        public GridLayoutInputGadget()
+            : base(new List<string> { "px", "%", "*" }, new List<string> { "auto" }, null)
+        {
+        }
+    }
+
 
     
     class DialogEditorGadgetRef
