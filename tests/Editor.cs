@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using SolbeTec.App;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
@@ -40,6 +41,37 @@ namespace DialogEditorTests
             {
                 Assert.True(Devices.Perform(line), "nothing to act on: " + line);
             }
+        }
+
+        /// <summary>
+        /// Writes a file holding one layout of those gadgets and opens it in the editor.
+        /// Layouts stay registered with the plug-in for the whole run, so each test names its own.
+        /// </summary>
+        public static string Open(string _folder, string _name, string _gadgets)
+        {
+            string file = Path.Combine(_folder, _name + ".xml");
+            File.WriteAllText(file, "<Layouts><Layout layout_name='" + _name + "'>" + _gadgets + "</Layout></Layouts>");
+            Do("key CTRL+O", "pick " + file, "click load_layout_file", "select open_layout_list " + _name, "click ok_button");
+            return file;
+        }
+
+        /// <summary>
+        /// The value the properties panel shows for a property: the text box's text, followed by
+        /// the unit chosen in its combo box if it has one.
+        /// </summary>
+        public static string Property(string _name)
+        {
+            string[] lines = Show().Split('\n');
+            int row = Array.FindIndex(lines, x => x.Trim() == "Label \"" + _name + "\"");
+            string text = string.Empty;
+            string unit = string.Empty;
+            for (int i = row + 1; row >= 0 && i < lines.Length && !lines[i].Contains("node "); ++i)
+            {
+                Match value = Regex.Match(lines[i], "^ *(\\w+) \"(.*)\"$");
+                text += value.Success && value.Groups[1].Value.EndsWith("TextBox") ? value.Groups[2].Value : string.Empty;
+                unit += value.Success && value.Groups[1].Value == "ComboBox" ? value.Groups[2].Value : string.Empty;
+            }
+            return text + unit;
         }
 
         /// <summary>
