@@ -79,10 +79,15 @@ namespace SolbeTec.GUI
             return ReadGadget(_element, null);
         }
 
+        /// <summary>
+        /// The sub-layout instance a Layout reference names; a reference saved without its group
+        /// is a new instance.
+        /// </summary>
         internal static LayoutInstanceID InstanceOf(XmlElement _layout)
         {
             LayoutID id = new LayoutID(_layout.GetAttribute("layout_name"), _layout.GetAttribute("layout_guid"));
-            return new LayoutInstanceID(id, new UniqueIDHelper<string>(_layout.GetAttribute("group_name"), _layout.GetAttribute("group_guid")));
+            string group = _layout.GetAttribute("group_guid");
+            return new LayoutInstanceID(id, new UniqueIDHelper<string>(_layout.GetAttribute("group_name"), group.Length > 0 ? group : Guid.NewGuid().ToString()));
         }
 
         private static List<GUIBase> ReadGadgets(XmlElement _parent, LayoutInstanceID _owner)

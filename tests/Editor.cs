@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using SolbeTec.App;
@@ -16,6 +17,8 @@ namespace DialogEditorTests
     /// </summary>
     static class Editor
     {
+        private static HashSet<string> ms_layoutNames = new HashSet<string>();
+
         /// <summary>
         /// A fresh host with the editor open; the user cache and any files go to a new
         /// temporary folder, which is returned.
@@ -49,6 +52,7 @@ namespace DialogEditorTests
         /// </summary>
         public static string Open(string _folder, string _name, string _gadgets)
         {
+            Assert.True(ms_layoutNames.Add(_name), "another test opened a layout named " + _name);
             string file = Path.Combine(_folder, _name + ".xml");
             File.WriteAllText(file, "<Layouts><Layout layout_name='" + _name + "'>" + _gadgets + "</Layout></Layouts>");
             Do("key CTRL+O", "pick " + file, "click load_layout_file", "select open_layout_list " + _name, "click ok_button");
