@@ -747,9 +747,9 @@ namespace SolbeTec.Plugins.DialogEditor
 				
 				// Waits for the listing because the loop below needs the full file list.
 				entriesRequest.wait();
-				// GetDirectoryName of a bare folder name gives an empty string. EndsWith("") is
-				// always true, so this check skips every file.
-				string ignoredDir = YoYoPath.GetDirectoryName(DefaultModifiedStyleDirectory);
+				// Files in a folder named Modified are edited copies, not style sources, and are
+				// skipped.
+				string ignoredDir = DefaultModifiedStyleDirectory;
 				
 				foreach (var filepath in files)
 				{
