@@ -121,11 +121,13 @@ namespace SolbeTec.App
         }
 
         /// <summary>
-        /// The wanted gadget in the topmost open window that has one: by layout id, else the
-        /// N-th wanted gadget ("ID:N") in the row of the label or menu entry captioned ID.
+        /// The wanted gadget in the topmost open window that has one, the window itself included:
+        /// by layout id, else the N-th wanted gadget ("ID:N") in the row of the label or menu entry
+        /// captioned ID. Gadgets that ignore the mouse (those being edited) are not found.
         /// </summary>
         private static GUIBase Find(string _id, Func<GUIBase, bool> _wanted)
         {
+            Func<GUIBase, bool> wanted = x => x.HandleMouseEvents && _wanted(x);
             string id = _id;
             int n = 1;
             Match numbered = Regex.Match(_id, "^(.+):([0-9]+)$");
@@ -137,11 +139,11 @@ namespace SolbeTec.App
 
             foreach (Window window in Desktop.OpenWindows)
             {
-                List<GUIBase> gadgets = Shown(window);
-                GUIBase found = gadgets.Find(x => x.LayoutID != null && x.LayoutID.Name == _id && _wanted(x));
-                foreach (GUIBase caption in gadgets.Where(x => found == null && x is CaptionGadget && x.ShownText == id))
+                List<GUIBase> gadgets = new List<GUIBase> { window }.Concat(Shown(window)).ToList();
+                GUIBase found = gadgets.Find(x => x.LayoutID != null && x.LayoutID.Name == _id && wanted(x));
+                foreach (GUIBase caption in gadgets.Where(x => found == null && x is CaptionGadget && x.HandleMouseEvents && x.ShownText == id))
                 {
-                    List<GUIBase> row = _wanted(caption) ? new List<GUIBase> { caption } : Shown(caption.parent).Where(_wanted).ToList();
+                    List<GUIBase> row = wanted(caption) ? new List<GUIBase> { caption } : Shown(caption.parent).Where(wanted).ToList();
                     found = row.Count >= n ? row[n - 1] : null;
                 }
                 if (found != null)
@@ -197,9 +199,22 @@ namespace SolbeTec.App
             return false;
         }
 
+        /// <summary>
+        /// Clicks a button or menu entry, or the close button of the window the id names.
+        /// </summary>
         private static bool Click(string _id)
         {
-            GUIBase gadget = Find(_id, x => x is Button || x is MenuEntry);
+            GUIBase gadget = Find(_id, x => x is Button || x is MenuEntry || x is Window);
+            Window window = gadget as Window;
+            if (window != null && (window.Flags & eWindowFlags.Closeable) == 0)
+            {
+                return false;
+            }
+            if (window != null)
+            {
+                window.OnCloseButtonClick();
+            }
+
             Button button = gadget as Button;
             if (button != null && button.OnButtonClick != null)
             {

@@ -21,12 +21,16 @@ namespace DialogEditorTests
 
         /// <summary>
         /// A fresh host with the editor open; the user cache and any files go to a new
-        /// temporary folder, which is returned.
+        /// temporary folder, which is returned. Edited styles can be put in the cache first.
         /// </summary>
-        public static string Start()
+        public static string Start(string _editedStyles = null)
         {
             string folder = Path.Combine(Path.GetTempPath(), "dialog_editor_tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.Combine(folder, "cache", "Modified"));
+            if (_editedStyles != null)
+            {
+                File.WriteAllText(Path.Combine(folder, "cache", "Modified", "edited.json"), _editedStyles);
+            }
             StyleManager.DefaultUserCacheDirectory = Path.Combine(folder, "cache");
             Host.Start();
             Host.LoadPlugins(typeof(DialogEditorPlugin).Assembly);
