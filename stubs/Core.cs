@@ -1,6 +1,5 @@
 // Stand-in for the host IDE's core libraries (SolbeTec.Core and friends): headless, no renderer.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -387,14 +386,8 @@ namespace SolbeTec.Core.Utils
             if (_language != null && ms_languages.TryGetValue(_language, out strings))
             {
                 ms_current = strings;
-                Selected = _language;
             }
         }
-
-        /// <summary>
-        /// The key of the language in use.
-        /// </summary>
-        public static string Selected { get; private set; }
     }
 
     /// <summary>
@@ -468,23 +461,7 @@ namespace SolbeTec.Graphics
 
         internal static Colour Parse(string _text)
         {
-            string text = _text.Trim();
-            eColour named;
-            if (Enum.TryParse(text, true, out named) && !char.IsDigit(text[0]))
-            {
-                return new Colour(named);
-            }
-            text = text.TrimStart('#');
-            if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-            {
-                text = text.Substring(2);
-            }
-            return new Colour(uint.Parse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
-        }
-
-        public override string ToString()
-        {
-            return "#" + Value.ToString("X8");
+            return new Colour(uint.Parse(_text.Trim().TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
         }
     }
 }

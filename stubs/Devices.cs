@@ -63,8 +63,11 @@ namespace SolbeTec.App
                     done = words.Count == 4 && Mouse(words[1].Value, words[2].Value, words[3].Value);
                     break;
                 case "pick":
-                    FileSystem.ms_picks.Enqueue(words.Skip(1).Select(x => Path.GetFullPath(Unquote(x.Value))).ToList());
                     done = words.Count > 1;
+                    if (done)
+                    {
+                        FileSystem.ms_picks.Enqueue(words.Skip(1).Select(x => Path.GetFullPath(Unquote(x.Value))).ToList());
+                    }
                     break;
                 case "show":
                     Show();
@@ -102,7 +105,7 @@ namespace SolbeTec.App
         }
 
         /// <summary>
-        /// A gadget and everything shown inside it, context menus included, in screen order.
+        /// Everything shown inside a gadget, context menus included, in screen order.
         /// </summary>
         private static List<GUIBase> Shown(GUIBase _gadget)
         {
@@ -415,6 +418,10 @@ namespace SolbeTec.App
             foreach (TabItem tab in Desktop.DesktopTabs)
             {
                 Screen.WriteLine("desktop tab \"" + tab.Caption + "\"");
+            }
+            if (Desktop.Cursor != null)
+            {
+                Screen.WriteLine("cursor \"" + Desktop.Cursor + "\"");
             }
 
             HashSet<ContextMenu> shownMenus = new HashSet<ContextMenu>();

@@ -66,7 +66,7 @@ namespace SolbeTec.FileAPI
                 Result = FileError.NO_ACCESS;
                 m_message = e.Message;
             }
-            catch (Exception e) when (e is XmlException || e is Newtonsoft.Json.JsonException || e is InvalidCastException)
+            catch (Exception e) when (e is XmlException || e is Newtonsoft.Json.JsonException)
             {
                 Result = FileError.INVALID_FORMAT;
                 m_message = e.Message;

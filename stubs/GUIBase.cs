@@ -41,7 +41,6 @@ namespace SolbeTec.GUI
     public enum eGUIFrame
     {
         None = 0,
-        Tile = 1,
     }
 
     public interface IGadget

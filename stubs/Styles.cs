@@ -32,12 +32,10 @@ namespace SolbeTec.GUI.Styles
         public CSS(string _name, string _description, eCSSMode _mode = eCSSMode.eMode_Normal)
         {
             name = _name;
-            description = _description;
             mode = _mode;
         }
 
         public string name { get; private set; }
-        public string description { get; private set; }
         public eCSSMode mode { get; private set; }
     }
 
@@ -187,7 +185,7 @@ namespace SolbeTec.GUI.Styles
                         {
                             property.SetValue(_target, Convert(value.Value, property.PropertyType));
                         }
-                        catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
+                        catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException || e is Newtonsoft.Json.JsonException)
                         {
                             Log.WriteLine(eLog.WARNING, "{0} is not a value for {1}", value.Value, value.Name);
                         }
@@ -289,7 +287,7 @@ namespace SolbeTec.GUI.Styles
                 return "[" + string.Join(", ", ((Array)_value).Cast<object>().Select(x => ToAttributeText(x, true))) + "]";
             }
             string text = _value is IFormattable ? ((IFormattable)_value).ToString(null, CultureInfo.InvariantCulture) : _value.ToString();
-            bool quote = _quoteText && (_value is string || _value is GridLayout || _value is GUIAlignmentInput || _value is Enum || _value is Colour);
+            bool quote = _quoteText && (_value is string || _value is GridLayout || _value is GUIAlignmentInput || _value is Enum);
             return quote ? "'" + text + "'" : text;
         }
     }

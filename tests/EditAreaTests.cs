@@ -13,13 +13,6 @@ namespace DialogEditorTests
     {
         private const string Gadgets = "<Window layout_id='main' left='100px' top='100px'><ChildGadgets><Button layout_id='ok' left='10px' top='10px' /></ChildGadgets></Window>";
 
-        private static string Hierarchy()
-        {
-            string screen = Editor.Show();
-            int start = screen.IndexOf("TreeView hierarchy_tree_view");
-            return screen.Substring(start, screen.IndexOf("TreeView properties_tree_view") - start);
-        }
-
         [Fact]
         public void ToolboxEntriesDroppedOnTheEditAreaOrTheHierarchyAddGadgets()
         {
@@ -29,11 +22,11 @@ namespace DialogEditorTests
             Editor.Do("drag Label 250 160");
             Assert.Equal("100px", Editor.Property("left"));
             Assert.Equal("50px", Editor.Property("top"));
-            Assert.Contains("    node \"main: Window\"\n      node \"ok: Button\"\n      node \"Label\" (selected)\n", Hierarchy());
+            Assert.Contains("    node \"main: Window\"\n      node \"ok: Button\"\n      node \"Label\" (selected)\n", Editor.Hierarchy());
 
             // Placed at the index under the hierarchy node.
             Editor.Do("drop hierarchy_tree_view \"Text Box\" main 0");
-            Assert.Contains("    node \"main: Window\"\n      node \"Text Box\" (selected)\n      node \"ok: Button\"\n", Hierarchy());
+            Assert.Contains("    node \"main: Window\"\n      node \"Text Box\" (selected)\n      node \"ok: Button\"\n", Editor.Hierarchy());
         }
 
         [Fact]
@@ -42,7 +35,7 @@ namespace DialogEditorTests
             Editor.Open(Editor.Start(), "select", Gadgets);
 
             Editor.Do("mouse down 130 120", "mouse up 130 120");
-            Assert.Contains("node \"ok: Button\" (selected)", Hierarchy());
+            Assert.Contains("node \"ok: Button\" (selected)", Editor.Hierarchy());
             Assert.Contains("Label status_gadgetinfo \"x: 10.00  y: 10.00  w: 100.00  h: 24.00\"", Editor.Show());
             Assert.Equal("10px", Editor.Property("left"));
 
@@ -81,7 +74,9 @@ namespace DialogEditorTests
             Editor.Do("select hierarchy_tree_view ok");
 
             // The right edge is at x 210; 3 px outside it is within the thickness of 4.
-            Editor.Do("mouse move 213 120", "mouse down 213 120", "mouse move 233 120", "mouse up 233 120");
+            Editor.Do("mouse move 213 120");
+            Assert.Contains("cursor \"size_we\"", Editor.Show());
+            Editor.Do("mouse down 213 120", "mouse move 233 120", "mouse up 233 120");
             Assert.Equal("120px", Editor.Property("width"));
             Assert.Equal("10px", Editor.Property("left"));
 
@@ -112,13 +107,13 @@ namespace DialogEditorTests
             Editor.Do("select hierarchy_tree_view main");
 
             Editor.Do("mouse down 130 120");
-            Assert.Contains("node \"main: Window\" (selected)", Hierarchy());
+            Assert.Contains("node \"main: Window\" (selected)", Editor.Hierarchy());
             Editor.Do("mouse up 130 120");
-            Assert.Contains("node \"ok: Button\" (selected)", Hierarchy());
+            Assert.Contains("node \"ok: Button\" (selected)", Editor.Hierarchy());
 
             // Inside the window again, but moved: the window moves and stays selected.
             Editor.Do("select hierarchy_tree_view main", "mouse down 130 120", "mouse move 140 120", "mouse up 140 120");
-            Assert.Contains("node \"main: Window\" (selected)", Hierarchy());
+            Assert.Contains("node \"main: Window\" (selected)", Editor.Hierarchy());
             Assert.Equal("110px", Editor.Property("left"));
         }
 
@@ -128,16 +123,16 @@ namespace DialogEditorTests
             Editor.Open(Editor.Start(), "clipboard", Gadgets + "<Label layout_id='note' left='5px' top='5px' />");
 
             Editor.Do("select hierarchy_tree_view note", "click menu_delete_gadget");
-            Assert.DoesNotContain("note", Hierarchy());
+            Assert.DoesNotContain("note", Editor.Hierarchy());
 
             // A copy pastes beside the original, with a new id.
             Editor.Do("select hierarchy_tree_view ok", "key CTRL+C", "key CTRL+V");
-            Assert.Matches("node \"main: Window\"\n      node \"ok: Button\"\n      node \"ok[0-9]+: Button\" \\(selected\\)\n", Hierarchy());
+            Assert.Matches("node \"main: Window\"\n      node \"ok: Button\"\n      node \"ok[0-9]+: Button\" \\(selected\\)\n", Editor.Hierarchy());
 
             Editor.Do("select hierarchy_tree_view main", "key CTRL+X");
-            Assert.DoesNotContain("node", Hierarchy());
+            Assert.DoesNotContain("node", Editor.Hierarchy());
             Editor.Do("click menu_paste_gadget");
-            Assert.Matches("node \"main[0-9]+: Window\" \\(selected\\)\n      node \"ok: Button\"\n      node \"ok[0-9]+: Button\"\n", Hierarchy());
+            Assert.Matches("node \"main[0-9]+: Window\" \\(selected\\)\n      node \"ok: Button\"\n      node \"ok[0-9]+: Button\"\n", Editor.Hierarchy());
         }
 
         [Fact]
@@ -146,23 +141,23 @@ namespace DialogEditorTests
             Editor.Open(Editor.Start(), "paste", Gadgets);
 
             Editor.Do("select hierarchy_tree_view ok", "key CTRL+C", "select hierarchy_tree_view main", "key CTRL+V");
-            Assert.Matches("node \"main: Window\"\n      node \"ok: Button\"\n      node \"ok[0-9]+: Button\" \\(selected\\)\n", Hierarchy());
+            Assert.Matches("node \"main: Window\"\n      node \"ok: Button\"\n      node \"ok[0-9]+: Button\" \\(selected\\)\n", Editor.Hierarchy());
 
             Editor.Do("select hierarchy_tree_view main", "key CTRL+C", "key CTRL+V");
-            Assert.Equal(2, Regex.Matches(Hierarchy(), "\n    node \"main[0-9]*: Window\"").Count);
+            Assert.Equal(2, Regex.Matches(Editor.Hierarchy(), "\n    node \"main[0-9]*: Window\"").Count);
         }
 
         [Fact]
         public void PastingTextThatIsNotXmlDoesNothing()
         {
             Editor.Open(Editor.Start(), "notxml", Gadgets);
-            string before = Hierarchy();
+            string before = Editor.Hierarchy();
             string error = null;
             SystemClipboard.SetText("<Window", ref error);
 
             Editor.Do("select hierarchy_tree_view main", "key CTRL+V");
 
-            Assert.Equal(before.Replace(" (selected)", string.Empty), Hierarchy().Replace(" (selected)", string.Empty));
+            Assert.Equal(before.Replace(" (selected)", string.Empty), Editor.Hierarchy().Replace(" (selected)", string.Empty));
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using SolbeTec.App;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
@@ -80,6 +82,25 @@ namespace DialogEditorTests
                 unit += value.Success && value.Groups[1].Value == "ComboBox" ? value.Groups[2].Value : string.Empty;
             }
             return text + unit;
+        }
+
+        /// <summary>
+        /// The hierarchy tree view as the screen shows it now.
+        /// </summary>
+        public static string Hierarchy()
+        {
+            string screen = Show();
+            int start = screen.IndexOf("TreeView hierarchy_tree_view");
+            return screen.Substring(start, screen.IndexOf("TreeView properties_tree_view") - start);
+        }
+
+        /// <summary>
+        /// Saves the layout and reads back the element of the gadget with that id, if any.
+        /// </summary>
+        public static XElement Saved(string _file, string _id)
+        {
+            Do("key CTRL+S");
+            return XDocument.Load(_file).Descendants().SingleOrDefault(x => (string)x.Attribute("layout_id") == _id);
         }
 
         /// <summary>

@@ -13,12 +13,6 @@ namespace DialogEditorTests
         private const string Gadgets = "<Window layout_id='main' left='100px' top='100px'><ChildGadgets><Button layout_id='ok' left='10px' top='10px' />"
             + "<ListBox layout_id='list' /><Grid layout_id='grid' rows=\"['10px', &quot;2*&quot;]\" /></ChildGadgets></Window>";
 
-        private static XElement Saved(string _file, string _id)
-        {
-            Editor.Do("key CTRL+S");
-            return XDocument.Load(_file).Descendants().SingleOrDefault(x => (string)x.Attribute("layout_id") == _id);
-        }
-
         [Fact]
         public void EditedPropertiesGoToTheGadgetAndReloadPutsBackTheDefault()
         {
@@ -30,7 +24,7 @@ namespace DialogEditorTests
 
             Assert.Equal("100px", Editor.Property("width"));
             Assert.Contains("Button okay \"Hello\"", Editor.Show());
-            XElement button = Saved(file, "okay");
+            XElement button = Editor.Saved(file, "okay");
             Assert.Equal(new[] { "Hello", "50%", null }, new[] { "caption", "left", "width" }.Select(x => (string)button.Attribute(x)));
         }
 
@@ -42,13 +36,14 @@ namespace DialogEditorTests
             Editor.Do("select hierarchy_tree_view list", "select selection_mode Multiple");
             Editor.Do("select hierarchy_tree_view main", "select window_flags Resizeable", "select window_flags Show");
 
-            Assert.Equal("Multiple", (string)Saved(file, "list").Attribute("selection_mode"));
-            Assert.Equal("Movable, Closeable, Resizeable", (string)Saved(file, "main").Attribute("window_flags"));
+            Assert.Equal("Multiple", (string)Editor.Saved(file, "list").Attribute("selection_mode"));
+            Assert.Equal("Movable, Closeable, Resizeable", (string)Editor.Saved(file, "main").Attribute("window_flags"));
         }
 
         [Fact]
         public void TheAlignmentInputTakesAUnitOnlyAfterADigit()
         {
+            Editor.Start();
             IInputGadget input = (IInputGadget)LayoutManager.GetGadgetConstructor("GUIAlignmentInputGadget")();
             Dictionary<string, string> read = new Dictionary<string, string> { { "12dpi_px", "12dpi_px" }, { "7%", "7%" }, { "abcpx", "" }, { "10em", "" }, { "", "" } };
 
@@ -67,10 +62,10 @@ namespace DialogEditorTests
             Assert.Equal("2", Editor.Property("rows").Substring(0, 1));
 
             Editor.Do("type rows 3");
-            Assert.Equal("['10px', '2*', 'auto']", (string)Saved(file, "grid").Attribute("rows"));
+            Assert.Equal("['10px', '2*', 'auto']", (string)Editor.Saved(file, "grid").Attribute("rows"));
 
             Editor.Do("type rows 1");
-            Assert.Equal("['10px']", (string)Saved(file, "grid").Attribute("rows"));
+            Assert.Equal("['10px']", (string)Editor.Saved(file, "grid").Attribute("rows"));
             // The count box's 1, then the one entry left: 10px.
             Assert.Equal("110px", Editor.Property("rows"));
         }
@@ -86,7 +81,7 @@ namespace DialogEditorTests
 
             Assert.Equal("200px", Editor.Property("width"));
             Assert.Equal("10px", Editor.Property("left"));
-            XElement button = Saved(file, "ok");
+            XElement button = Editor.Saved(file, "ok");
             Assert.Equal(new[] { "wide_button", "10px", null, null }, new[] { "stylename", "left", "width", "caption" }.Select(x => (string)button.Attribute(x)));
         }
 
@@ -100,7 +95,7 @@ namespace DialogEditorTests
 
             Assert.Contains("\n      node \"Button\" (selected)\n", Editor.Show());
             Assert.Equal(string.Empty, Editor.Property("layout_id"));
-            Assert.Null(Saved(file, "ok"));
+            Assert.Null(Editor.Saved(file, "ok"));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
@@ -10,30 +9,17 @@ namespace DialogEditorTests
         private const string Gadgets = "<Window layout_id='main' left='100px' top='100px'><Gadgets><Label layout_id='free' /></Gadgets>"
             + "<ChildGadgets><Button layout_id='ok' left='10px' top='10px' /><Label layout_id='note' left='10px' top='50px' /><StackPanel layout_id='panel' /></ChildGadgets></Window>";
 
-        private static string Hierarchy()
-        {
-            string screen = Editor.Show();
-            int start = screen.IndexOf("TreeView hierarchy_tree_view");
-            return screen.Substring(start, screen.IndexOf("TreeView properties_tree_view") - start);
-        }
-
-        private static XElement Saved(string _file, string _id)
-        {
-            Editor.Do("key CTRL+S");
-            return XDocument.Load(_file).Descendants().Single(x => (string)x.Attribute("layout_id") == _id);
-        }
-
         [Fact]
         public void AnAddedContextMenuHasOneEntryIsSelectedAndIsSaved()
         {
             string file = Editor.Open(Editor.Start(), "addmenu", Gadgets);
 
             Editor.Do("select hierarchy_tree_view ok", "click menu_add_context_menu");
-            Assert.Contains("node \"ok: Button\"\n          node \"ContextMenu\" (selected)\n            node \"Menu Entry\"\n", Hierarchy());
+            Assert.Contains("node \"ok: Button\"\n          node \"ContextMenu\" (selected)\n            node \"Menu Entry\"\n", Editor.Hierarchy());
 
             Editor.Do("select hierarchy_tree_view ok", "click menu_select_context_menu");
-            Assert.Contains("node \"ContextMenu\" (selected)", Hierarchy());
-            XElement entry = Saved(file, "ok").Element("ContextMenu").Element("Gadgets").Element("MenuEntry");
+            Assert.Contains("node \"ContextMenu\" (selected)", Editor.Hierarchy());
+            XElement entry = Editor.Saved(file, "ok").Element("ContextMenu").Element("Gadgets").Element("MenuEntry");
             Assert.Equal("DialogEditor_MenuEntry", (string)entry.Attribute("localise_caption"));
         }
 
@@ -45,8 +31,8 @@ namespace DialogEditorTests
 
             Editor.Do("select hierarchy_tree_view ok");
             Assert.Contains("MenuEntry menu_select_context_menu \"Select Context Menu\" (inactive)", Editor.Show());
-            Assert.DoesNotContain("ContextMenu", Hierarchy());
-            Assert.Null(Saved(file, "ok").Element("ContextMenu"));
+            Assert.DoesNotContain("ContextMenu", Editor.Hierarchy());
+            Assert.Null(Editor.Saved(file, "ok").Element("ContextMenu"));
         }
 
         [Fact]
@@ -56,10 +42,10 @@ namespace DialogEditorTests
             Editor.Do("select hierarchy_tree_view note");
 
             Editor.Do("click menu_clip_gadget");
-            Assert.Equal("Gadgets", Saved(file, "note").Parent.Name.LocalName);
+            Assert.Equal("Gadgets", Editor.Saved(file, "note").Parent.Name.LocalName);
 
             Editor.Do("click menu_clip_gadget");
-            Assert.Equal("ChildGadgets", Saved(file, "note").Parent.Name.LocalName);
+            Assert.Equal("ChildGadgets", Editor.Saved(file, "note").Parent.Name.LocalName);
             Assert.Contains("MenuEntry menu_clip_gadget \"Clip to Parent\" [x]", Editor.Show());
         }
 
@@ -72,7 +58,7 @@ namespace DialogEditorTests
             {
                 Editor.Do("select hierarchy_tree_view " + id, "click menu_clip_gadget");
                 Assert.Contains("MenuEntry menu_clip_gadget \"Clip to Parent\" [ ] (inactive)", Editor.Show());
-                Assert.Equal("Layout", Saved(file, id).Parent.Name.LocalName);
+                Assert.Equal("Layout", Editor.Saved(file, id).Parent.Name.LocalName);
             }
         }
 
@@ -82,11 +68,11 @@ namespace DialogEditorTests
             string file = Editor.Open(Editor.Start(), "hierarchymove", Gadgets);
 
             Editor.Do("drop hierarchy_tree_view note panel 0");
-            Assert.Equal("panel", (string)Saved(file, "note").Parent.Parent.Attribute("layout_id"));
+            Assert.Equal("panel", (string)Editor.Saved(file, "note").Parent.Parent.Attribute("layout_id"));
 
             Editor.Do("drop hierarchy_tree_view panel - 0");
-            Assert.Equal("Layout", Saved(file, "panel").Parent.Name.LocalName);
-            Assert.StartsWith("TreeView hierarchy_tree_view\n    node \"panel: Stack Panel\"", Hierarchy());
+            Assert.Equal("Layout", Editor.Saved(file, "panel").Parent.Name.LocalName);
+            Assert.StartsWith("TreeView hierarchy_tree_view\n    node \"panel: Stack Panel\"", Editor.Hierarchy());
         }
 
         [Fact]
@@ -96,7 +82,7 @@ namespace DialogEditorTests
 
             Editor.Do("drop hierarchy_tree_view ok Gadgets 1");
 
-            Assert.Equal(new[] { "free", "ok" }, Saved(file, "main").Element("Gadgets").Elements().Select(x => (string)x.Attribute("layout_id")));
+            Assert.Equal(new[] { "free", "ok" }, Editor.Saved(file, "main").Element("Gadgets").Elements().Select(x => (string)x.Attribute("layout_id")));
         }
 
         [Fact]
@@ -106,7 +92,7 @@ namespace DialogEditorTests
 
             Editor.Do("drop hierarchy_tree_view free ChildGadgets 1");
 
-            Assert.Equal(new[] { "ok", "free", "note", "panel" }, Saved(file, "main").Element("ChildGadgets").Elements().Select(x => (string)x.Attribute("layout_id")));
+            Assert.Equal(new[] { "ok", "free", "note", "panel" }, Editor.Saved(file, "main").Element("ChildGadgets").Elements().Select(x => (string)x.Attribute("layout_id")));
         }
 
         [Fact]
@@ -115,14 +101,14 @@ namespace DialogEditorTests
             string file = Editor.Open(Editor.Start(), "sublayout", Gadgets);
 
             Editor.Do("drop hierarchy_tree_view \"OK and Cancel Buttons\" panel 0");
-            Assert.Matches("node \"panel: Stack Panel\"\n +node \"dialog_buttons\"\n +node \"dialog_buttons_panel: Stack Panel\" \\(selected\\)\n", Hierarchy());
-            XElement reference = Saved(file, "panel").Element("ChildGadgets").Element("Layout");
+            Assert.Matches("node \"panel: Stack Panel\"\n +node \"dialog_buttons\"\n +node \"dialog_buttons_panel: Stack Panel\" \\(selected\\)\n", Editor.Hierarchy());
+            XElement reference = Editor.Saved(file, "panel").Element("ChildGadgets").Element("Layout");
             Assert.Equal("dialog_buttons", (string)reference.Attribute("layout_name"));
             Assert.Equal(new[] { "ok_button", "cancel_button" }, reference.Descendants("Button").Select(x => (string)x.Attribute("layout_id")));
 
             Editor.Do("select hierarchy_tree_view dialog_buttons", "click menu_flatten_sublayout");
-            Assert.DoesNotContain("\"dialog_buttons\"", Hierarchy());
-            Assert.Equal("dialog_buttons_panel", (string)Saved(file, "panel").Element("ChildGadgets").Elements().Single().Attribute("layout_id"));
+            Assert.DoesNotContain("\"dialog_buttons\"", Editor.Hierarchy());
+            Assert.Equal("dialog_buttons_panel", (string)Editor.Saved(file, "panel").Element("ChildGadgets").Elements().Single().Attribute("layout_id"));
             Assert.Empty(XDocument.Load(file).Descendants("Layout").Skip(1));
         }
 
@@ -135,9 +121,9 @@ namespace DialogEditorTests
 
             Editor.Do("select hierarchy_tree_view dialog_buttons", "click menu_flatten_sublayout");
 
-            Assert.Equal("Gadgets", Saved(file, "button_1").Parent.Name.LocalName);
-            Assert.Equal("Gadgets", Saved(file, "buttons_1").Parent.Name.LocalName);
-            Assert.Equal("Layout", Saved(file, "buttons_2").Parent.Name.LocalName);
+            Assert.Equal("Gadgets", Editor.Saved(file, "button_1").Parent.Name.LocalName);
+            Assert.Equal("Gadgets", Editor.Saved(file, "buttons_1").Parent.Name.LocalName);
+            Assert.Equal("Layout", Editor.Saved(file, "buttons_2").Parent.Name.LocalName);
         }
     }
 }
