@@ -61,8 +61,16 @@ namespace DialogEditorTests
             Assert.True(ms_layoutNames.Add(_name), "another test opened a layout named " + _name);
             string file = Path.Combine(_folder, _name + ".xml");
             File.WriteAllText(file, "<Layouts><Layout layout_name='" + _name + "'>" + _gadgets + "</Layout></Layouts>");
-            Do("key CTRL+O", "pick " + file, "click load_layout_file", "select open_layout_list " + _name, "click ok_button");
+            OpenFile(file, _name);
             return file;
+        }
+
+        /// <summary>
+        /// Loads a layout file in the open dialog and opens the layout of that name.
+        /// </summary>
+        public static void OpenFile(string _file, string _name)
+        {
+            Do("key CTRL+O", "pick " + _file, "click load_layout_file", "select open_layout_list " + _name, "click ok_button");
         }
 
         /// <summary>

@@ -30,11 +30,6 @@ namespace DialogEditorTests
             Editor.Do("key CTRL+N", "type layoutname_box " + _name, "type filename_box " + _file, "click ok_button");
         }
 
-        private static void OpenLayout(string _file, string _name)
-        {
-            Editor.Do("key CTRL+O", "pick " + _file, "click load_layout_file", "select open_layout_list " + _name, "click ok_button");
-        }
-
         private static XElement Layout(string _file, string _name)
         {
             return XDocument.Load(_file).Root.Elements("Layout").SingleOrDefault(x => (string)x.Attribute("layout_name") == _name);
@@ -95,7 +90,7 @@ namespace DialogEditorTests
         {
             string folder = Editor.Start();
             string file = WriteLayouts(folder, "save_a.xml", Alpha("save_a"));
-            OpenLayout(file, "save_a");
+            Editor.OpenFile(file, "save_a");
 
             Editor.Do("drag Button 20 20", "key CTRL+S");
 
@@ -128,7 +123,7 @@ namespace DialogEditorTests
             string folder = Editor.Start();
             string file = WriteLayouts(folder, "saveas_a.xml", Alpha("saveas_a"));
             string copy = Path.Combine(folder, "copy.xml");
-            OpenLayout(file, "saveas_a");
+            Editor.OpenFile(file, "saveas_a");
 
             Editor.Do("click menu_save_as_layout", "type layoutname_box saveas_b", "type filename_box " + copy, "click ok_button");
 
@@ -142,7 +137,7 @@ namespace DialogEditorTests
         {
             string folder = Editor.Start();
             string file = WriteLayouts(folder, "both.xml", Alpha("delete_a"), Beta("delete_b"));
-            OpenLayout(file, "delete_a");
+            Editor.OpenFile(file, "delete_a");
 
             Editor.Do("click menu_delete_layout", "click ok_button");
 
@@ -181,7 +176,7 @@ namespace DialogEditorTests
             string file = WriteLayouts(folder, "strip.xml", "<Layout layout_name='strip'><Window layout_id='main' width='300px' height='120px'><ChildGadgets>"
                 + "<Button width='100px' left='5px' /><Layout layout_name='dialog_buttons' group_name='buttons' group_guid='1'><StackPanel layout_id='dialog_buttons_panel' /></Layout>"
                 + "</ChildGadgets></Window></Layout>");
-            OpenLayout(file, "strip");
+            Editor.OpenFile(file, "strip");
 
             Editor.Do("key CTRL+S");
 
