@@ -103,7 +103,8 @@ namespace SolbeTec.Plugins.DialogEditor
             string text = _value.Trim(new char[]{ '[', ']', ' '});
             string[] items = text.Split(new char[]{ ','});
             
-            int itemCount = items.Length;
+            // The text of an empty list splits into one empty item, which is no entry.
+            int itemCount = (text.Length > 0) ? items.Length : 0;
 
             // One extra slot for the count box at index 0, so each item i-1 maps to
             // stackedGadgets[i].

@@ -623,6 +623,8 @@ namespace SolbeTec.Plugins.DialogEditor
             {
                 List<IGadget> windows = m_ide.WindowManager.CreateLayout("DialogEditor_DeleteLayout");
                 Window window = windows[0] as Window;
+                // The layout active when the dialog opened is the one deleted on OK.
+                LayoutID layoutid = ActiveLayout;
 
                 Button okbutton = window.FindGadget("ok_button", true) as Button;
                 if (okbutton != null)
@@ -630,20 +632,22 @@ namespace SolbeTec.Plugins.DialogEditor
                     okbutton.OnButtonClick += () =>
                     {
                         LayoutInfo layoutinfo;
-                        // ActiveLayout is read when OK is clicked, not when the dialog opened.
-                        if (ms_editableLayouts.TryGetValue(ActiveLayout, out layoutinfo))
+                        if (ms_editableLayouts.TryGetValue(layoutid, out layoutinfo))
                         {
                             // grab layout path because LayoutID probably wont exist after this
                             string filename = layoutinfo.FilePath;
 
-                            // clear the editor, remove and save
-                            m_editArea.ClearActiveLayoutGadgets();
+                            // clear the editor if it still shows the layout, remove and save
+                            if (layoutid == ActiveLayout)
+                            {
+                                m_editArea.ClearActiveLayoutGadgets();
+                                ActiveLayout = null;
+                            }
                             // The layout is removed from the registry before SaveFile, so
                             // rewriting the file drops it while other layouts in the same file
                             // stay. If it was the file's only layout, the file is written with no
                             // layouts.
-                            ms_editableLayouts.Remove(ActiveLayout);
-                            ActiveLayout = null;
+                            ms_editableLayouts.Remove(layoutid);
 
                             // save the file
                             SaveFile(window, filename);

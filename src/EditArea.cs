@@ -1857,7 +1857,7 @@ namespace SolbeTec.Plugins.DialogEditor
 			{
 				AssignID(_gadget.ContextMenu);
 				List<GUIBase> children = new List<GUIBase>();
-				_gadget.FindGadgets(typeof(GUIBase), children, true, true);
+				_gadget.ContextMenu.FindGadgets(typeof(GUIBase), children, true, true);
 				foreach (GUIBase child in children)
 				{
 					AssignID(child);

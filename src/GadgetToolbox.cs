@@ -84,13 +84,14 @@ namespace SolbeTec.Plugins.DialogEditor
 
         private void ProcessGroup(XmlElement _groupElement, TreeViewNode _parent)
         {
-            foreach (XmlElement xe in _groupElement.ChildNodes)
+            // Only element children: comments and text between them are passed over.
+            foreach (XmlElement xe in _groupElement.SelectNodes("*"))
             {
                 switch (xe.LocalName)
                 {
                     case "Group":
                         string localname = xe.GetAttribute("group_localise_name");
-                        if (localname != null)
+                        if (!String.IsNullOrEmpty(localname))
                         {
                             TreeViewNode newnode = AddGadgetNode(localname, _parent);
                             // Group nodes only organise entries. Blocking drag keeps them from

@@ -110,27 +110,27 @@ namespace SolbeTec.Plugins.DialogEditor
                 {
                     return parentRef;
                 }
+            }
 
-                // Groups aren't currently part of the GUI's 'parent' variable - IE the root gadgets apear unparented
+            // Groups aren't currently part of the GUI's 'parent' variable - IE the root gadgets apear unparented
 
-                // Try looking the web of parents from the tree nodes
-                TreeViewNode treenode;
-                if (m_layoutgadgets.TryGetValue(_gadget, out treenode))
+            // Try looking the web of parents from the tree nodes
+            TreeViewNode treenode;
+            if ((_gadget != null) && m_layoutgadgets.TryGetValue(_gadget, out treenode))
+            {
+                SolbeTec.GUI.GUIBase parentNode = treenode.parent;
+                // Climb until an ancestor is a tree node that is registered for a gadget.
+                // Group nodes and the tree view itself are skipped.
+                while ((parentNode != null) && ((!(parentNode is SolbeTec.GUI.Gadgets.TreeViewNode)) || (!m_layoutgadgets.ContainsValue(parentNode as SolbeTec.GUI.Gadgets.TreeViewNode))))
                 {
-                    SolbeTec.GUI.GUIBase parentNode = treenode.parent;
-                    // Climb until an ancestor is a tree node that is registered for a gadget.
-                    // Group nodes and the tree view itself are skipped.
-                    while ((parentNode != null) && ((!(parentNode is SolbeTec.GUI.Gadgets.TreeViewNode)) || (!m_layoutgadgets.ContainsValue(parentNode as SolbeTec.GUI.Gadgets.TreeViewNode))))
-                    {
-                        parentNode = parentNode.parent;
-                    }
+                    parentNode = parentNode.parent;
+                }
 
-                    if (parentNode is SolbeTec.GUI.Gadgets.TreeViewNode)
-                    {
-                        // Reverse lookup by value, a linear scan. The loop above guarantees a
-                        // match.
-                        return m_layoutgadgets.First(x => x.Value == parentNode).Key;
-                    }
+                if (parentNode is SolbeTec.GUI.Gadgets.TreeViewNode)
+                {
+                    // Reverse lookup by value, a linear scan. The loop above guarantees a
+                    // match.
+                    return m_layoutgadgets.First(x => x.Value == parentNode).Key;
                 }
             }
 

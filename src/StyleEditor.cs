@@ -188,9 +188,8 @@ namespace SolbeTec.Plugins.DialogEditor
 									if (p.PropertyType == typeof(string) && (flags.Flags & CSSFlags.Type.PossibleStyle) != 0)
 									{
 										string subvalue = (string)p.GetMethod.Invoke(_obj, null);
-										// A null getter result is still added, because only the
-										// empty string is filtered here.
-										if (subvalue != string.Empty)
+										// Unset (null) and empty names are no styles.
+										if (!string.IsNullOrEmpty(subvalue))
 										{
 											substyles.Add(subvalue);
 										}
@@ -339,10 +338,10 @@ namespace SolbeTec.Plugins.DialogEditor
 				var type = _value.GetType();
 				var typecode = Type.GetTypeCode(type);
 				
-				// Numeric types from Int16 to Decimal are written bare; enums, bool, char and
-				// other types are quoted. For example 3 gives 3, and true gives "true".
+				// Numeric types from Int16 to Decimal are written bare, in invariant culture; enums,
+				// bool, char and other types are quoted. For example 3 gives 3, and true gives "true".
 				bool isQuoted = type.IsEnum || !(typecode>=TypeCode.Int16 && typecode<=TypeCode.Decimal);
-				string strValue = _value.ToString();
+				string strValue = Convert.ToString(_value, System.Globalization.CultureInfo.InvariantCulture);
 				// A value whose ToString already looks like a JSON array or object is not quoted,
 				// so it is kept as structure.
 				isQuoted &= (!strValue.StartsWith("[") || !strValue.EndsWith("]")) && (!strValue.StartsWith("{") || (!strValue.EndsWith("}")));
@@ -571,8 +570,8 @@ namespace SolbeTec.Plugins.DialogEditor
 								}
 								else
 								{
-									// Saving under a new name reuses the text parsed under the old
-									// name, but the file entry is written under the new name.
+									// The values parsed when the dialog opened go to the listeners
+									// under the new name, as the file entry does.
 									stylename = stylenamebox.Text;
 									if (stylename == string.Empty)
 									{
@@ -590,6 +589,7 @@ namespace SolbeTec.Plugins.DialogEditor
 										// was shown, so later saves of it go there.
 										m_stylefilenames[stylename] = filename;
 										Dictionary<string, Dictionary<string, TabItem> > savefile = new Dictionary<string, Dictionary<string, TabItem>>();
+										updatedstyles = new Dictionary<string, List<StyleManager.StyleValue> > { { stylename, updatedstyles.Values.First() } };
 										AddSaveStyle(savefile, filename, stylename, m_styleeditor.ActiveTab);
 										SaveStylesToFile(savefile, updatedstyles);
 										win.Close(eWindowCloseReason.Cancel);
@@ -964,9 +964,14 @@ namespace SolbeTec.Plugins.DialogEditor
 			string relFilePath = _filepath;
 			
 			string appDir = YoYoPath.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
-			// Cuts the path after "IDE" so the search covers the whole source tree. IndexOf
-			// returns -1 when the marker is absent, which makes Remove start at 2.
-			string libDir = appDir.Remove(appDir.IndexOf("IDE"+YoYoPath.DirectorySeparatorChar+"SolbeTec"+YoYoPath.DirectorySeparatorChar)+3);
+			// Cuts the path after "IDE" so the search covers the whole source tree. Without the
+			// marker there is no source tree, and no source file.
+			int markerIndex = appDir.IndexOf("IDE"+YoYoPath.DirectorySeparatorChar+"SolbeTec"+YoYoPath.DirectorySeparatorChar);
+			if (markerIndex < 0)
+			{
+				return sourceFilePath;
+			}
+			string libDir = appDir.Remove(markerIndex+3);
 			
 			int subindex = _filepath.IndexOf(appDir);
 			if (subindex >= 0)

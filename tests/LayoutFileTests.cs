@@ -150,6 +150,27 @@ namespace DialogEditorTests
         }
 
         [Fact]
+        public void DeletingTakesTheLayoutTheDialogWasOpenedFor()
+        {
+            string folder = Editor.Start();
+            string file = WriteLayouts(folder, "confirmed.xml", Alpha("confirmed_a"));
+            string copy = Path.Combine(folder, "confirmed_copy.xml");
+            Editor.OpenFile(file, "confirmed_a");
+
+            // Save as makes another layout active while the delete dialog waits.
+            Editor.Do("click menu_delete_layout", "click menu_save_as_layout", "type layoutname_box confirmed_b", "type filename_box " + copy, "click ok_button");
+            Editor.Do("click ok_button");
+
+            Assert.Null(Layout(file, "confirmed_a"));
+            Assert.NotNull(Layout(copy, "confirmed_b"));
+            Assert.Contains("status_layoutname \"confirmed_b: confirmed_copy.xml\"", Editor.Show());
+
+            // Of two delete dialogs, the second finds its layout gone.
+            Editor.Do("click menu_delete_layout", "click menu_delete_layout", "click ok_button", "click ok_button");
+            Assert.Null(Layout(copy, "confirmed_b"));
+        }
+
+        [Fact]
         public void MistakesInTheLayoutDialogsShowAnErrorBoxAndKeepTheDialog()
         {
             string folder = Editor.Start();

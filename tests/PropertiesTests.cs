@@ -68,6 +68,10 @@ namespace DialogEditorTests
             Assert.Equal("['10px']", (string)Editor.Saved(file, "grid").Attribute("rows"));
             // The count box's 1, then the one entry left: 10px.
             Assert.Equal("110px", Editor.Property("rows"));
+
+            Editor.Do("type rows 0");
+            Assert.Equal("[]", (string)Editor.Saved(file, "grid").Attribute("rows"));
+            Assert.Equal("0", Editor.Property("rows"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using SolbeTec.Core.Utils;
@@ -93,7 +94,8 @@ namespace DialogEditorTests
         {
             string folder = Editor.Start();
             Editor.Open(folder, "saveas", Gadgets);
-            Editor.Do("select hierarchy_tree_view tl", "click menu_save_style_as", "type stylename_box \"\"", "click ok_button");
+            Editor.Do("select hierarchy_tree_view tl", "type toolbox_label.style \"toolbox_label\": {\\n\\twidth: \"190px\"\\n}");
+            Editor.Do("click menu_save_style_as", "type stylename_box \"\"", "click ok_button");
             Assert.Contains("Label message \"Please enter a style name.\"", Editor.Show());
 
             Editor.Do("click ok_button", "type filename_box \"\"", "click ok_button");
@@ -101,7 +103,10 @@ namespace DialogEditorTests
 
             Editor.Do("click ok_button", "type stylename_box copied_label", "type filename_box " + Path.Combine(folder, "styles", "copied.json"), "click ok_button");
             string saved = File.ReadAllText(Path.Combine(folder, "cache", "Modified", "copied.json"));
-            Assert.Equal("{\n\t\"copied_label\": {\n\t\twidth: \"180px\"\n\t}\n}", saved);
+            Assert.Equal("{\n\t\"copied_label\": {\n\t\twidth: \"190px\"\n\t}\n}", saved);
+            // The style manager takes the new style; the old one keeps its values.
+            Assert.Equal("190px", ((List<StyleManager.StyleValue>)StyleManager.GetStyleDictionary("copied_label")).Single().Value);
+            Assert.Equal("180px", ((List<StyleManager.StyleValue>)StyleManager.GetStyleDictionary("toolbox_label")).Single().Value);
         }
 
         [Fact]
@@ -125,11 +130,22 @@ namespace DialogEditorTests
             Editor.Open(Editor.Start(), "formats", "<Label layout_id='formatted' stylename='formatted' />");
             List<object> nine = Enumerable.Range(1, 9).Cast<object>().ToList();
             StyleManager.SetStyleDictionary("formatted", new List<StyleManager.StyleValue> { new StyleManager.StyleValue("short", new List<object> { 1, 2 }),
-                new StyleManager.StyleValue("long", nine), new StyleManager.StyleValue("flag", true), new StyleManager.StyleValue("mode", eListSelectionMode.Multiple) });
+                new StyleManager.StyleValue("long", nine), new StyleManager.StyleValue("flag", true), new StyleManager.StyleValue("mode", eListSelectionMode.Multiple),
+                new StyleManager.StyleValue("ratio", 1.5) });
 
-            Editor.Do("select hierarchy_tree_view formatted");
+            // Numbers are written as JSON numbers under a culture with decimal commas too.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Editor.Do("select hierarchy_tree_view formatted");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
-            Assert.Equal("\"formatted\": {\n\tshort: [1, 2], \n\tlong: [\n\t\t\t\t1, 2, 3, \n\t\t\t\t4, 5, 6, \n\t\t\t\t7, 8, 9\n\t\t\t], \n\tflag: \"True\", \n\tmode: \"Multiple\"\n}",
+            Assert.Equal("\"formatted\": {\n\tshort: [1, 2], \n\tlong: [\n\t\t\t\t1, 2, 3, \n\t\t\t\t4, 5, 6, \n\t\t\t\t7, 8, 9\n\t\t\t], \n\tflag: \"True\", \n\tmode: \"Multiple\", \n\tratio: 1.5\n}",
                 TabText("formatted.style"));
         }
 
