@@ -28,7 +28,7 @@ namespace SolbeTec.Plugins.DialogEditor
         /// Wraps one entry in single quotes, puts ", " before every entry except the first, and
         /// bumps _count. ValueFromString strips these quotes again when it reads the text back.
         /// </summary>
-        protected string ParseInput( string _input, ref bool _first, ref int _count )
+        protected string FormatEntry( string _input, ref bool _first, ref int _count )
         {
             string text = String.Empty;
 
@@ -76,12 +76,12 @@ namespace SolbeTec.Plugins.DialogEditor
 
                         if (sizeInputGadget != null)
                         {
-                            text += ParseInput(sizeInputGadget.ValueToString(), ref first, ref count);
+                            text += FormatEntry(sizeInputGadget.ValueToString(), ref first, ref count);
                         }
                     }
                 }
 
-                GridLayout sizeTest = new GridLayout();
+                GridLayout defaultEntry = new GridLayout();
                 
                 
                 // If the count box asks for more entries than there are size gadgets, the output
@@ -89,7 +89,7 @@ namespace SolbeTec.Plugins.DialogEditor
                 // gadgets gives "['a', 'b', '<default>']".
                 while(count < usableCount)
                 {
-                    text += ParseInput(sizeTest.ToString(), ref first, ref count);
+                    text += FormatEntry(defaultEntry.ToString(), ref first, ref count);
                 }
             }
             
@@ -153,7 +153,7 @@ namespace SolbeTec.Plugins.DialogEditor
 
             for (int i = 1; i < totalCount; i++)
             {
-                // Removes the quotes that ParseInput added. The same trim also accepts
+                // Removes the quotes that FormatEntry added. The same trim also accepts
                 // double-quoted input.
                 string str = items[i - 1].Trim(new char[]{'\'','"',' '});
                 

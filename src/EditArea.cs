@@ -1162,18 +1162,18 @@ namespace SolbeTec.Plugins.DialogEditor
 				GUIBase iter = gadgets[i];
 				if (!iter.Disabled)
 				{
-					bool widthCheck = WindowManager.MouseIsOverGadget(iter, _mousex, _mousey);
+					bool mouseOver = WindowManager.MouseIsOverGadget(iter, _mousex, _mousey);
 					bool hierarchyCheck = m_hierarchy.Contains(iter);
 					List<GUIBase> children = new List<GUIBase>();
 					iter.FindGadgets(typeof(GUIBase), children, false, true);
 
 					GUIBase parent = hierarchyCheck ? iter : _layoutParent;
-					GUIBase childPopUp = FindMouseOverGadget(children, _mousex, _mousey, parent);
+					GUIBase mouseOverChild = FindMouseOverGadget(children, _mousex, _mousey, parent);
 
-					if (childPopUp != null)
-						return childPopUp;
+					if (mouseOverChild != null)
+						return mouseOverChild;
 
-					if (widthCheck)
+					if (mouseOver)
 					{
 						if (hierarchyCheck)
 						{
@@ -1280,11 +1280,11 @@ namespace SolbeTec.Plugins.DialogEditor
 			}
 			else if (HighlightedSubLayout != null)
 			{
-				List<GUIBase> subLayouts = new List<GUIBase>();
+				List<GUIBase> gadgets = new List<GUIBase>();
 				foreach (GUIBase gadget in SaveGadgets)
 				{
-					subLayouts.Add(gadget);
-					gadget.FindGadgets(typeof(GUIBase), subLayouts, true, true);
+					gadgets.Add(gadget);
+					gadget.FindGadgets(typeof(GUIBase), gadgets, true, true);
 				}
 
 				// Minimum and maximum starters let the first valid child set the box; zero-sized
@@ -1292,7 +1292,7 @@ namespace SolbeTec.Plugins.DialogEditor
 				float[] values = new float[4] { float.MaxValue, float.MaxValue, float.MinValue, float.MinValue };
 
 				bool contentValid = false;
-				foreach (GUIBase child in subLayouts)
+				foreach (GUIBase child in gadgets)
 				{
 					if (child.OwnerLayout == HighlightedSubLayout)
 					{

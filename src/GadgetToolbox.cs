@@ -12,7 +12,7 @@ namespace SolbeTec.Plugins.DialogEditor
 {
     class GadgetToolbox
     {
-        private static long SimpleSpinLock = 0;
+        private static long ms_loadFinished = 0;
 
         private TreeView m_treeView = null;
         private Dictionary<string, GadgetInfo> m_gadgets = null;
@@ -73,13 +73,13 @@ namespace SolbeTec.Plugins.DialogEditor
             // Both the load and the error callback set this flag to 1, so either outcome marks
             // loading as finished. It is static and never reset, so it is shared by every toolbox
             // instance.
-            Interlocked.Exchange(ref SimpleSpinLock, 1);
+            Interlocked.Exchange(ref ms_loadFinished, 1);
         }
 
         private void ToolBox_OnError(FileError _result, string _message, object _userData)
         {
             Log.WriteLine(eLog.URGENT, Language.GetString("Error_GadgetToolboxFailedLoad"), Language.GetString("FileError_" + _result.ToString()), _message);
-            Interlocked.Exchange(ref SimpleSpinLock, 1);
+            Interlocked.Exchange(ref ms_loadFinished, 1);
         }
 
         private void ProcessGroup(XmlElement _groupElement, TreeViewNode _parent)

@@ -502,9 +502,9 @@ namespace SolbeTec.Plugins.DialogEditor
                 if (gadget != null)
                 {
                     ProcessTreeViewDropEvent(_newParent, _newIndex,
-                        (x, y, z, _group) =>
+                        (_parentGadget, _preceedingGadget, _succeedingGadget, _group) =>
                         {
-                            OnGadgetMoved.Throw(gadget, x, y, z, _group);
+                            OnGadgetMoved.Throw(gadget, _parentGadget, _preceedingGadget, _succeedingGadget, _group);
                         });
                 }
             }
@@ -526,9 +526,9 @@ namespace SolbeTec.Plugins.DialogEditor
                 if (info != null)
                 {
                     ProcessTreeViewDropEvent(_newParent, _newIndex,
-                        (x, y, z, _group) =>
+                        (_parentGadget, _preceedingGadget, _succeedingGadget, _group) =>
                         {
-                            OnToolBoxGadgetDropped.Throw(info, x, y, z, _group);
+                            OnToolBoxGadgetDropped.Throw(info, _parentGadget, _preceedingGadget, _succeedingGadget, _group);
                         });
                 }
             }

@@ -762,7 +762,7 @@ namespace SolbeTec.Plugins.DialogEditor
 								var structure = result as Dictionary<string, object>; 
 								ProcessStyleFile(filepath, structure, _window); 
 							}, 
-							(error,a,param)=> 
+							(error,message,param)=> 
 							{ 
 								DialogEditorModule.ShowErrorBox(m_ide, _window, "DialogEditor_FailedToOpenJSON", filepath); 
 							});
@@ -861,7 +861,7 @@ namespace SolbeTec.Plugins.DialogEditor
 					_writeRequests.Add(SaveStyleFile(_filepath, structure, _styleTabs)); 
 				}
 			}, 
-			(error,a,param) => 
+			(error,message,param) => 
 			{ 
 				// A missing or inaccessible file is written fresh with only the edited styles.
 				// Other read errors show an error and skip that file.
