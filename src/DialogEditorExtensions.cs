@@ -281,11 +281,7 @@ namespace SolbeTec.Plugins.DialogEditor
                         WeakReference<DialogEditorGadgetRef> weakRef = _oldRefs.Find(x => x.TryGetTarget(out gadgetRef) && gadgetRef.GUIBaseRef == _oldGadget );
                         if (weakRef != null)
                         {
-                            gadgetRef = null;
-                            if (weakRef != null)
-                            {
-                                weakRef.TryGetTarget(out gadgetRef);
-                            }
+                            weakRef.TryGetTarget(out gadgetRef);
                             
                             // The weak ref is moved rather than recreated, so every existing
                             // holder of the DialogEditorGadgetRef sees the new target.

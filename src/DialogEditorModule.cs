@@ -471,7 +471,7 @@ namespace SolbeTec.Plugins.DialogEditor
                         {
                             if (gadget is Label)
                             {
-                                layoutname = ((Label)gadget).Tag as LayoutID;
+                                layoutname = gadget.Tag as LayoutID;
                             }
                         }
 

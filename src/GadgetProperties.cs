@@ -245,12 +245,10 @@ namespace SolbeTec.Plugins.DialogEditor
                     // now add any CSS values...
                     BindingFlags flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-                    Type baseType = typeof(System.Object);
-
                     // Each type in the chain is walked with DeclaredOnly flags, so every property
                     // is found on the class that declares it and is grouped under that class name.
                     // The walk stops before System.Object.
-                    for (Type t = gadget.GetType(); t != null && t != baseType; t = t.BaseType)
+                    for (Type t = gadget.GetType(); t != null && t != typeof(System.Object); t = t.BaseType)
                     {
                         PropertyInfo [] infos = t.GetProperties(flags);
                         foreach (PropertyInfo info in infos)

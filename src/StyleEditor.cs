@@ -172,7 +172,6 @@ namespace SolbeTec.Plugins.DialogEditor
 						// as well, which a single flattened lookup would not return for base
 						// classes.
 						var bindingFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly;
-						var type = typeof(object);
 						var objectType = _obj.GetType();
 						
 						do
@@ -215,7 +214,7 @@ namespace SolbeTec.Plugins.DialogEditor
 							}
 							objectType = objectType.BaseType;
 						}
-						while(objectType != null && objectType != type);
+						while(objectType != null && objectType != typeof(object));
 					}
 				}
 			}
@@ -615,8 +614,6 @@ namespace SolbeTec.Plugins.DialogEditor
 			var tabpanel = _tab.TabPanel as TextEditorPanel;
 			if (tabpanel != null)
 			{
-				string content = tabpanel.DocumentView.GetDocument().GetText();
-
 				try
 				{
 					var structure = JsonHelper.DeserializeObject(GetTabContents(_tab));
@@ -749,12 +746,10 @@ namespace SolbeTec.Plugins.DialogEditor
 				entriesRequest.wait();
 				// Files in a folder named Modified are edited copies, not style sources, and are
 				// skipped.
-				string ignoredDir = DefaultModifiedStyleDirectory;
-				
 				foreach (var filepath in files)
 				{
 					string filedir = YoYoPath.GetDirectoryName(filepath);
-					if (!filedir.EndsWith(ignoredDir))
+					if (!filedir.EndsWith(DefaultModifiedStyleDirectory))
 					{
 						var readRequest = FileSystem.ReadJSON(filepath);
 						readRequest.done((result,param) => 
@@ -1004,10 +999,7 @@ namespace SolbeTec.Plugins.DialogEditor
 		
 		protected string AppendTabContents(TabItem _tab, string _stylename)
 		{
-			string tabcontent = string.Empty;
-			var tabpanel = _tab.TabPanel as TextEditorPanel;
-			
-			tabcontent = "\"" + _stylename + "\": " + GetTabContents(_tab);
+			string tabcontent = "\"" + _stylename + "\": " + GetTabContents(_tab);
 			
 			tabcontent += ",\n\n";
 			return tabcontent;                       
