@@ -400,7 +400,7 @@ namespace SolbeTec.Plugins.DialogEditor
                             else
                             {
                                 // open up another editor, with this new layout active
-                                Command.execute("open_dialog_editor", newlayout);
+                                Command.execute(DialogEditorPlugin.OpenDialogEditor, newlayout);
                             }
 
                             // The dialog closes only on success, so after an error box the user
@@ -486,7 +486,7 @@ namespace SolbeTec.Plugins.DialogEditor
                             else
                             {
                                 // open up another editor, with this layout active
-                                Command.execute("open_dialog_editor", layoutname);
+                                Command.execute(DialogEditorPlugin.OpenDialogEditor, layoutname);
                             }
                             window.Close(eWindowCloseReason.Force);
                         }

@@ -835,10 +835,10 @@ namespace SolbeTec.Plugins.DialogEditor
 					// ResizeThickness is read as left, top, right, bottom margins outside the
 					// content rect; a position inside those margins but outside the rect picks the
 					// edge or corner.
-					bool inside = mouseX >= rc.left - m_settings.ResizeThickness[0] &&
-								  mouseX <= rc.right + m_settings.ResizeThickness[2] &&
-								  mouseY >= rc.top - m_settings.ResizeThickness[1] &&
-								  mouseY <= rc.bottom + m_settings.ResizeThickness[3];
+					bool inside = mouseX >= rc.left - m_settings.ResizeThickness[(int)eGUIEdge.eLeft] &&
+								  mouseX <= rc.right + m_settings.ResizeThickness[(int)eGUIEdge.eRight] &&
+								  mouseY >= rc.top - m_settings.ResizeThickness[(int)eGUIEdge.eTop] &&
+								  mouseY <= rc.bottom + m_settings.ResizeThickness[(int)eGUIEdge.eBottom];
 
 					if (inside)
 					{
@@ -1024,12 +1024,12 @@ namespace SolbeTec.Plugins.DialogEditor
 			point parentDim = gadget.ParentDimensions;
 
 			GUIAlignmentInput[] newAnchors = new GUIAlignmentInput[4];
-			newAnchors[0] = CalculateDrag(m_mouseDownInputAnchors[0], mouseX, m_mouseDownPos.x, parentDim.x);
-			newAnchors[1] = CalculateDrag(m_mouseDownInputAnchors[1], mouseY, m_mouseDownPos.y, parentDim.y);
+			newAnchors[(int)eGUIEdge.eLeft] = CalculateDrag(m_mouseDownInputAnchors[(int)eGUIEdge.eLeft], mouseX, m_mouseDownPos.x, parentDim.x);
+			newAnchors[(int)eGUIEdge.eTop] = CalculateDrag(m_mouseDownInputAnchors[(int)eGUIEdge.eTop], mouseY, m_mouseDownPos.y, parentDim.y);
 			// Right and bottom anchors measure inward from the far edge, so the mouse coordinates
 			// are negated to move them the same way as the cursor.
-			newAnchors[2] = CalculateDrag(m_mouseDownInputAnchors[2], -mouseX, -m_mouseDownPos.x, parentDim.x);
-			newAnchors[3] = CalculateDrag(m_mouseDownInputAnchors[3], -mouseY, -m_mouseDownPos.y, parentDim.y);
+			newAnchors[(int)eGUIEdge.eRight] = CalculateDrag(m_mouseDownInputAnchors[(int)eGUIEdge.eRight], -mouseX, -m_mouseDownPos.x, parentDim.x);
+			newAnchors[(int)eGUIEdge.eBottom] = CalculateDrag(m_mouseDownInputAnchors[(int)eGUIEdge.eBottom], -mouseY, -m_mouseDownPos.y, parentDim.y);
 
 			gadget.Content = newAnchors;
 

@@ -145,13 +145,13 @@ namespace SolbeTec.GUI
         // Anchors and sizes
         //
         [CSS("left", "distance of the left edge from the parent's left edge")]
-        public GUIAlignmentInput Left { get { return m_anchors[0]; } set { m_anchors[0] = value; DirtyLayout(); } }
+        public GUIAlignmentInput Left { get { return m_anchors[(int)eGUIEdge.eLeft]; } set { m_anchors[(int)eGUIEdge.eLeft] = value; DirtyLayout(); } }
         [CSS("top", "distance of the top edge from the parent's top edge")]
-        public GUIAlignmentInput Top { get { return m_anchors[1]; } set { m_anchors[1] = value; DirtyLayout(); } }
+        public GUIAlignmentInput Top { get { return m_anchors[(int)eGUIEdge.eTop]; } set { m_anchors[(int)eGUIEdge.eTop] = value; DirtyLayout(); } }
         [CSS("right", "distance of the right edge from the parent's right edge")]
-        public GUIAlignmentInput Right { get { return m_anchors[2]; } set { m_anchors[2] = value; DirtyLayout(); } }
+        public GUIAlignmentInput Right { get { return m_anchors[(int)eGUIEdge.eRight]; } set { m_anchors[(int)eGUIEdge.eRight] = value; DirtyLayout(); } }
         [CSS("bottom", "distance of the bottom edge from the parent's bottom edge")]
-        public GUIAlignmentInput Bottom { get { return m_anchors[3]; } set { m_anchors[3] = value; DirtyLayout(); } }
+        public GUIAlignmentInput Bottom { get { return m_anchors[(int)eGUIEdge.eBottom]; } set { m_anchors[(int)eGUIEdge.eBottom] = value; DirtyLayout(); } }
         [CSS("width", "width, the parent's whole width when unset")]
         public GUIAlignmentInput Width { get { return m_width; } set { m_width = value; DirtyLayout(); } }
         [CSS("height", "height, the parent's whole height when unset")]
@@ -201,8 +201,8 @@ namespace SolbeTec.GUI
             {
                 point dimensions = ParentDimensions;
                 float x, y, w, h;
-                Span(m_anchors[0], m_anchors[2], m_width, dimensions.x, out x, out w);
-                Span(m_anchors[1], m_anchors[3], m_height, dimensions.y, out y, out h);
+                Span(m_anchors[(int)eGUIEdge.eLeft], m_anchors[(int)eGUIEdge.eRight], m_width, dimensions.x, out x, out w);
+                Span(m_anchors[(int)eGUIEdge.eTop], m_anchors[(int)eGUIEdge.eBottom], m_height, dimensions.y, out y, out h);
                 return new rect(x, y, x + w, y + h);
             }
         }
