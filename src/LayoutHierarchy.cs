@@ -11,13 +11,13 @@ namespace SolbeTec.Plugins.DialogEditor
 {
     internal class LayoutHierarchy
     {
-        private Dictionary<DialogEditorGadgetRef, SolbeTec.GUI.Gadgets.TreeViewNode> m_layoutgadgets = new Dictionary<DialogEditorGadgetRef, TreeViewNode>();
+        private Dictionary<DialogEditorGadgetRef, TreeViewNode> m_layoutgadgets = new Dictionary<DialogEditorGadgetRef, TreeViewNode>();
 
         // This dictionary maps a gadget to group nodes found within
-        private Dictionary<DialogEditorGadgetRef, Dictionary<string, SolbeTec.GUI.Gadgets.TreeViewNode>> m_layoutgroupnodes = new Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>>();
+        private Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>> m_layoutgroupnodes = new Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>>();
 
         // This dictionary maps a sub-layout to the tree view
-        private Dictionary<LayoutInstanceID, SolbeTec.GUI.Gadgets.TreeViewNode> m_sublayoutnodes = new Dictionary<LayoutInstanceID, TreeViewNode>();
+        private Dictionary<LayoutInstanceID, TreeViewNode> m_sublayoutnodes = new Dictionary<LayoutInstanceID, TreeViewNode>();
 
         private TreeView m_treeView;
 
@@ -121,12 +121,12 @@ namespace SolbeTec.Plugins.DialogEditor
                 SolbeTec.GUI.GUIBase parentNode = treenode.parent;
                 // Climb until an ancestor is a tree node that is registered for a gadget.
                 // Group nodes and the tree view itself are skipped.
-                while ((parentNode != null) && ((!(parentNode is SolbeTec.GUI.Gadgets.TreeViewNode)) || (!m_layoutgadgets.ContainsValue(parentNode as SolbeTec.GUI.Gadgets.TreeViewNode))))
+                while ((parentNode != null) && ((!(parentNode is TreeViewNode)) || (!m_layoutgadgets.ContainsValue(parentNode as TreeViewNode))))
                 {
                     parentNode = parentNode.parent;
                 }
 
-                if (parentNode is SolbeTec.GUI.Gadgets.TreeViewNode)
+                if (parentNode is TreeViewNode)
                 {
                     // Reverse lookup by value, a linear scan. The loop above guarantees a
                     // match.
@@ -161,18 +161,18 @@ namespace SolbeTec.Plugins.DialogEditor
         /// <param name="_rootgadgets">The list to use as the layouts base</param>
         /// <param name="_selected">The element to highlight in the treeview</param>
         /// <param name="_selectedSubLayout">The sublayout to highlight in the treeview</param>
-        public void UpdateHierarchy(System.Collections.Generic.List<SolbeTec.GUI.GUIBase> _rootgadgets, DialogEditorGadgetRef _selected, LayoutInstanceID _selectedSubLayout)
+        public void UpdateHierarchy(List<SolbeTec.GUI.GUIBase> _rootgadgets, DialogEditorGadgetRef _selected, LayoutInstanceID _selectedSubLayout)
         {
             DestroyTreeNodes(m_treeView.Nodes);
 
             // The old maps are kept until the rebuild is done so each new node can look up the
             // node it replaces and copy its expanded state. The old nodes are already destroyed,
             // but their Expanded flag is still read from them afterwards.
-            Dictionary<DialogEditorGadgetRef, SolbeTec.GUI.Gadgets.TreeViewNode> previousLayout = m_layoutgadgets;
-            Dictionary<DialogEditorGadgetRef, Dictionary<string, SolbeTec.GUI.Gadgets.TreeViewNode>> previousGroups = m_layoutgroupnodes;
+            Dictionary<DialogEditorGadgetRef, TreeViewNode> previousLayout = m_layoutgadgets;
+            Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>> previousGroups = m_layoutgroupnodes;
 
             m_layoutgadgets = new Dictionary<DialogEditorGadgetRef, TreeViewNode>();
-            m_layoutgroupnodes = new Dictionary<DialogEditorGadgetRef, Dictionary<string, SolbeTec.GUI.Gadgets.TreeViewNode>>();
+            m_layoutgroupnodes = new Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>>();
             // Sub-layout nodes carry no expanded state across rebuilds, so this map is simply
             // cleared instead of kept.
             m_sublayoutnodes.Clear();
@@ -204,7 +204,7 @@ namespace SolbeTec.Plugins.DialogEditor
         /// </summary>
         /// <param name="_childnodes">The gadgets to add</param>
         /// <param name="_parent">The parent element to copy to</param>
-        protected void AddGadgets(XmlNodeList _childnodes, TreeViewNode _parent, SolbeTec.GUI.GUIBase _parentGadget, System.Collections.Generic.List<SolbeTec.GUI.GUIBase> _rootgadgets, Dictionary<DialogEditorGadgetRef, SolbeTec.GUI.Gadgets.TreeViewNode> _previousLayout, Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>> _previousGroups)
+        protected void AddGadgets(XmlNodeList _childnodes, TreeViewNode _parent, SolbeTec.GUI.GUIBase _parentGadget, List<SolbeTec.GUI.GUIBase> _rootgadgets, Dictionary<DialogEditorGadgetRef, TreeViewNode> _previousLayout, Dictionary<DialogEditorGadgetRef, Dictionary<string, TreeViewNode>> _previousGroups)
         {
             foreach (XmlElement xmlGadget in _childnodes)
             {
@@ -296,7 +296,7 @@ namespace SolbeTec.Plugins.DialogEditor
 
                                 DialogEditorGadgetRef parentRef = DialogEditorGadgetRef.GetRef(_parentGadget);
                                 // Must be a group node
-                                if (m_layoutgroupnodes.TryGetValue(parentRef, out Dictionary<string, SolbeTec.GUI.Gadgets.TreeViewNode> nodeList))
+                                if (m_layoutgroupnodes.TryGetValue(parentRef, out Dictionary<string, TreeViewNode> nodeList))
                                 {
                                     if (nodeList.ContainsKey(nodetext))
                                     {
@@ -309,7 +309,7 @@ namespace SolbeTec.Plugins.DialogEditor
                                 }
                                 else
                                 {
-                                    nodeList = new Dictionary<string, SolbeTec.GUI.Gadgets.TreeViewNode>();
+                                    nodeList = new Dictionary<string, TreeViewNode>();
                                     nodeList.Add(nodetext, result);
 
                                     m_layoutgroupnodes.Add(parentRef, nodeList);
@@ -339,7 +339,7 @@ namespace SolbeTec.Plugins.DialogEditor
                     {
                         // Group nodes are matched by owning gadget plus element name, since groups
                         // have no gadget of their own to key on.
-                        if (_parentGadget != null && _previousGroups.TryGetValue(DialogEditorGadgetRef.GetRef(_parentGadget), out Dictionary<string, SolbeTec.GUI.Gadgets.TreeViewNode> groupnodes))
+                        if (_parentGadget != null && _previousGroups.TryGetValue(DialogEditorGadgetRef.GetRef(_parentGadget), out Dictionary<string, TreeViewNode> groupnodes))
                         {
                             groupnodes.TryGetValue(xmlGadget.LocalName, out previousnode);
                         }
