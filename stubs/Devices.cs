@@ -270,7 +270,8 @@ namespace SolbeTec.App
 
             foreach (TabControl tabs in Desktop.OpenWindows.SelectMany(x => Shown(x).OfType<TabControl>()))
             {
-                TextEditorPanel panel = tabs.FindDocumentTab(_id) != null ? tabs.FindDocumentTab(_id).TabPanel as TextEditorPanel : null;
+                TabItem tab = tabs.FindDocumentTab(_id);
+                TextEditorPanel panel = tab != null ? tab.TabPanel as TextEditorPanel : null;
                 if (panel != null)
                 {
                     panel.DocumentView.GetDocument().SetText(_text.Replace("\\n", "\n").Replace("\\t", "\t"));
